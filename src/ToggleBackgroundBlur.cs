@@ -45,11 +45,11 @@ namespace Loupedeck.MuteDeckPlugin
                 // saw.
                 if (teamsApiAvailable)
                 {
-                    bitmapBuilder.SetBackgroundImage(EmbeddedResources.ReadImage($"Loupedeck.MuteDeckPlugin.icons.background-blur.png"));
+                    bitmapBuilder.SetBackgroundImage(EmbeddedResources.ReadImage($"Loupedeck.MuteDeckPlugin.Icons.background-blur.png"));
                 }
                 else
                 {
-                    bitmapBuilder.SetBackgroundImage(EmbeddedResources.ReadImage($"Loupedeck.MuteDeckPlugin.icons.background-blur-disabled.png"));
+                    bitmapBuilder.SetBackgroundImage(EmbeddedResources.ReadImage($"Loupedeck.MuteDeckPlugin.Icons.background-blur-disabled.png"));
                 }
                 return bitmapBuilder.ToImage();
             }
