@@ -98,6 +98,7 @@ namespace Loupedeck.MuteDeckPlugin
                     websocketCancellationTokenSource = new CancellationTokenSource();
 
                     await ConnectAsync();
+                    setNoMuteDeckFoundStatus();
                 }
                 catch (Exception ex)
                 {
