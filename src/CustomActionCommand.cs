@@ -85,11 +85,9 @@ namespace Loupedeck.MuteDeckPlugin
         /// </summary>
         private void TimerCheckCall(Object o, System.Timers.ElapsedEventArgs e)
         {
-            // The comparison uses websocketIsConnected but the stored value is muteDeckRunning; if
-            // the two differ, this branch runs and redraws again on every tick.
             if (this._websocketIsConnected != this.MuteDeckPlugin.websocketIsConnected)
             {
-                this._websocketIsConnected = this.MuteDeckPlugin.muteDeckRunning;
+                this._websocketIsConnected = this.MuteDeckPlugin.websocketIsConnected;
                 this.ActionImageChanged();
             }
         }
