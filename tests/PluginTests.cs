@@ -1,6 +1,7 @@
 namespace Tests
 {
     using System;
+    using System.Collections.Generic;
     using System.Linq;
     using System.Threading;
     using Example;
@@ -36,6 +37,21 @@ namespace Tests
             Assert.Contains("ToggleMuteCommand (Toggle Mute): Loupedeck.MuteDeckPlugin.Icons.microphone-solid-disabled.png \"MuteDeck not found\"", shown);
             Assert.Contains("ToggleShareCommand (Toggle Sharing): Loupedeck.MuteDeckPlugin.Icons.share-solid-disabled.png \"MuteDeck not found\"", shown);
             Assert.Contains("ToggleRecordCommand (Toggle Recording): Loupedeck.MuteDeckPlugin.Icons.record-stop-circle-regular-disabled.png \"MuteDeck not found\"", shown);
+        }
+
+        [Fact]
+        public void SetMuteDeckStatus_SetsTheStatuses_AndSetNoMuteDeckFoundStatus_DisablesThem()
+        {
+            var host = new Host();
+            host.Plugin.setMuteDeckStatus(new Dictionary<String, Object> { ["status"] = 1.0, ["mute"] = "active", ["video"] = "inactive", ["share"] = "active", ["record"] = "inactive" });
+            Assert.True(host.Plugin.muteDeckRunning);
+            Assert.Equal(new[] { "active", "inactive", "active", "inactive" }, new[] { host.Plugin.muteStatus, host.Plugin.videoStatus, host.Plugin.shareStatus, host.Plugin.recordStatus });
+            Assert.True(Eventually(() => host.Show("ToggleMuteCommand").EndsWith("microphone-solid-slash.png")));
+
+            host.Plugin.setNoMuteDeckFoundStatus();
+            Assert.False(host.Plugin.muteDeckRunning);
+            Assert.Equal(new[] { "disabled", "disabled", "disabled", "disabled" }, new[] { host.Plugin.muteStatus, host.Plugin.videoStatus, host.Plugin.shareStatus, host.Plugin.recordStatus });
+            Assert.True(Eventually(() => host.Show("ToggleMuteCommand").EndsWith("microphone-solid-disabled.png \"MuteDeck not found\"")));
         }
     }
 }
