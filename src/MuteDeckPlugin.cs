@@ -440,8 +440,8 @@ namespace Loupedeck.MuteDeckPlugin
             this.Info.Icon48x48   = EmbeddedResources.ReadImage("Loupedeck.MuteDeckPlugin.Icons.MuteDeck-icon-48x48-greyscale.png");
             this.Info.Icon256x256 = EmbeddedResources.ReadImage("Loupedeck.MuteDeckPlugin.Icons.MuteDeck-icon-256x256-greyscale.png");
 
-            // Connecting starts in the background; until it succeeds every status field stays at
-            // its default and all commands are ignored.
+            // Connecting starts in the background; until it succeeds the keys show MuteDeck not
+            // found and all commands are ignored.
             StartAPIChecks();
         }
 
