@@ -33,6 +33,7 @@ namespace Loupedeck.MuteDeckPlugin
 
         private ClientWebSocket websocket;
         private CancellationTokenSource websocketCancellationTokenSource;
+        private bool pluginUnloaded;
 
         public bool StartAPIChecks()
         {
@@ -87,13 +88,15 @@ namespace Loupedeck.MuteDeckPlugin
 
         public async Task StartWebsocketAsync()
         {
-            // Runs forever: each pass builds a fresh socket and token source, tries to connect,
-            // then waits 30 seconds before retrying, whether the previous connection failed or was
-            // closed.
-            while (true)
+            // Runs until the plugin is unloaded: each pass releases the last socket and token
+            // source, builds fresh ones, tries to connect, then waits 30 seconds before retrying,
+            // whether the previous connection failed or was closed.
+            while (!pluginUnloaded)
             {
                 try
                 {
+                    websocket?.Dispose();
+                    websocketCancellationTokenSource?.Dispose();
                     websocket = new ClientWebSocket();
                     websocketCancellationTokenSource = new CancellationTokenSource();
 
@@ -141,7 +144,7 @@ namespace Loupedeck.MuteDeckPlugin
                         try
                         {
                             // Parse the JSON message
-                            JsonDocument document = JsonDocument.Parse(receivedMessage);
+                            using JsonDocument document = JsonDocument.Parse(receivedMessage);
                             processIncomingMessage(document.RootElement);                           
                         }
                         catch (Exception ex) 
@@ -448,7 +451,9 @@ namespace Loupedeck.MuteDeckPlugin
         // This method is called when the plugin is unloaded during the Loupedeck service shutdown
         public override void Unload()
         {
-
+            // Ends the reconnect loop after its current wait and closes the connection.
+            pluginUnloaded = true;
+            websocket?.Dispose();
         }
     }
 }
