@@ -228,9 +228,9 @@ namespace Loupedeck.MuteDeckPlugin
                     var customActions = jsonNode["custom_actions"] as JsonArray;
                     if (customActions != null)
                     {
-                        foreach (var action2 in customActions)
+                        foreach (var customAction in customActions)
                         {
-                            var actionEntry = action2 as JsonObject;
+                            var actionEntry = customAction as JsonObject;
                             if (actionEntry != null)
                             {
                                 var actionName = actionEntry["name"] as JsonValue;
